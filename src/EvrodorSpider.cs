@@ -248,9 +248,9 @@ namespace DataExtractor
         private void SaveQueue(UrlQueue queue, string filename)
         {
             // Each call rewrites the whole file from the current list. The path is relative to the
-            // working directory, and the queue folder must already exist, since StreamWriter does
-            // not create it.
-            using (StreamWriter sw = new StreamWriter("queue\\" + filename))
+            // working directory, and the queue folder is created there when it is missing.
+            Directory.CreateDirectory("queue");
+            using (StreamWriter sw = new StreamWriter(Path.Combine("queue", filename)))
             {
                 List<Uri> uriList = queue.OriginUriList;
                 foreach (Uri uri in uriList)
@@ -262,7 +262,7 @@ namespace DataExtractor
         //恢复队列
         private void RestoreQueue(string filename, int i)
         {
-            string[] lines = System.IO.File.ReadAllLines("queue\\" + filename);
+            string[] lines = System.IO.File.ReadAllLines(Path.Combine("queue", filename));
             foreach (string url in lines)
             {
                 switch (i)
@@ -475,9 +475,9 @@ namespace DataExtractor
         }
         private string ConvertFilename(Uri uri)
         {
-            string path = (output_path.Equals("") ? "data" : output_path) + '\\' + uri.Host;
+            string path = (output_path.Equals("") ? "data" : output_path) + Path.DirectorySeparatorChar + uri.Host;
             Directory.CreateDirectory(path);
-            if (path[path.Length - 1] != '\\') path += '\\';
+            if (path[path.Length - 1] != Path.DirectorySeparatorChar) path += Path.DirectorySeparatorChar;
             string file_name = uri.PathAndQuery;
             int query_mask = file_name.IndexOf("?");
             if (-1 != query_mask)
@@ -514,7 +514,7 @@ namespace DataExtractor
                 {
                     string dir = file_name.Substring(i, j - i);
                     path += dir;
-                    path += '\\';
+                    path += Path.DirectorySeparatorChar;
                     Directory.CreateDirectory(path);
                 }
                 else
@@ -844,23 +844,23 @@ namespace DataExtractor
             // proc_queue is restored before queue so that En, which skips URLs already in
             // proc_queue, does not requeue pages done in the last run. Each file is deleted after
             // loading, and End writes fresh ones.
-            if (System.IO.File.Exists("queue\\proc_queue.txt"))
+            if (System.IO.File.Exists(Path.Combine("queue", "proc_queue.txt")))
             {
                 //恢复proc_queue队列
                 RestoreQueue("proc_queue.txt", 3);
-                System.IO.File.Delete("queue\\proc_queue.txt");
+                System.IO.File.Delete(Path.Combine("queue", "proc_queue.txt"));
             }
-            if (System.IO.File.Exists("queue\\error_queue.txt"))
+            if (System.IO.File.Exists(Path.Combine("queue", "error_queue.txt")))
             {
                 //恢复error_queue队列
                 RestoreQueue("error_queue.txt", 2);
-                System.IO.File.Delete("queue\\error_queue.txt");
+                System.IO.File.Delete(Path.Combine("queue", "error_queue.txt"));
             }
-            if (System.IO.File.Exists("queue\\queue.txt"))
+            if (System.IO.File.Exists(Path.Combine("queue", "queue.txt")))
             {
                 //恢复queue队列
                 RestoreQueue("queue.txt", 1);
-                System.IO.File.Delete("queue\\queue.txt");
+                System.IO.File.Delete(Path.Combine("queue", "queue.txt"));
             }
             lock (queue)
             {
@@ -911,10 +911,10 @@ namespace DataExtractor
                 else
                 {
                     //删除已经处理于该目录下的队列
-                    if (System.IO.File.Exists("queue\\proc_queue.txt"))
+                    if (System.IO.File.Exists(Path.Combine("queue", "proc_queue.txt")))
                     {
 
-                        System.IO.File.Delete("queue\\proc_queue.txt");
+                        System.IO.File.Delete(Path.Combine("queue", "proc_queue.txt"));
                     }
                 }
                 if (error_queue.Count > 0)//错误队列中有抓取失败的网页
@@ -922,10 +922,10 @@ namespace DataExtractor
                 else
                 {
                     //删除已经处理于该目录下的队列
-                    if (System.IO.File.Exists("queue\\error_queue.txt"))
+                    if (System.IO.File.Exists(Path.Combine("queue", "error_queue.txt")))
                     {
 
-                        System.IO.File.Delete("queue\\error_queue.txt");
+                        System.IO.File.Delete(Path.Combine("queue", "error_queue.txt"));
                     }
                 }
                 if (queue.Count > 0)//未处理队列中有未抓取的网页
@@ -933,10 +933,10 @@ namespace DataExtractor
                 else
                 {
                     //删除已经处理于该目录下的队列
-                    if (System.IO.File.Exists("queue\\queue.txt"))
+                    if (System.IO.File.Exists(Path.Combine("queue", "queue.txt")))
                     {
 
-                        System.IO.File.Delete("queue\\queue.txt");
+                        System.IO.File.Delete(Path.Combine("queue", "queue.txt"));
                     }
                 }
             }
