@@ -325,10 +325,9 @@ namespace DataExtractor
             lock (this.queue)
             {
                 bool flag = true;
-                // Filter rule: with both lists empty every URL passes. Once any rule exists, a URL
-                // must match an include pattern, and an exclude match then overrides that. With
-                // exclude rules but no include rules, no URL passes.
-                if (!(include_regex.Count == 0 && 0 == exlude_regex.Count)) flag = false;
+                // Filter rule: with no include rules every URL passes them; once any include rule
+                // exists, a URL must match one. An exclude match then rejects it either way.
+                if (0 != include_regex.Count) flag = false;
                 foreach (string item1 in include_regex)
                 {
                     try
@@ -578,7 +577,7 @@ namespace DataExtractor
             // Longer suffixes such as ".com.cn" come before ".cn", so the first match strips the
             // whole suffix.
             string[] arrStr = {
-    ".com.cn",".edu.cn",".net.cn",".org.cn",".co.jp",".gov.cn",".co.uk","ac.cn",
+    ".com.cn",".edu.cn",".net.cn",".org.cn",".co.jp",".gov.cn",".co.uk",".ac.cn",
     ".edu",".tv",".info",".com",".ac",".ag",".am",".at",".be",".biz",".bz",".cc",
     ".cn",".com",
     ".de",".es",".eu",".fm",".gs",".hk",".in",".info",".io",".it",".jp",".la",
@@ -613,10 +612,6 @@ namespace DataExtractor
             if (null != this.OnThreadStart)
                 OnThreadStart(this, new ThreadArgs(current_thread_name));
 
-            // The same DownloadArgs object is reused for every URL this thread handles, so values
-            // set for one URL, Cancel included, stay until they are overwritten.
-            DownloadArgs e = new DownloadArgs();
-            e.ThreadName = current_thread_name;
             int flag = 0;
             while (!quit)
             {
@@ -625,6 +620,8 @@ namespace DataExtractor
                 {
                     HttpWebResponse webres = null;
                     Stream stream = null;
+                    DownloadArgs e = new DownloadArgs();
+                    e.ThreadName = current_thread_name;
                     e.Uri = uri;
                     bool htmlFlag = false;
                     try
@@ -669,6 +666,8 @@ namespace DataExtractor
                         stream = webres.GetResponseStream();
                         long download_length = 0;
                         byte[] buffer = new byte[1024];
+                        char[] chars = new char[page_encoding.GetMaxCharCount(buffer.Length)];
+                        Decoder decoder = page_encoding.GetDecoder();
                         StringBuilder sb = new StringBuilder();
                         Stream write_stream = null;
                         // ResponseUri is used, so after a redirect the file is named after the
@@ -692,7 +691,7 @@ namespace DataExtractor
                                 {
                                     if (is_save)
                                         write_stream.Write(buffer, 0, current_read_len);
-                                    sb.Append(page_encoding.GetString(buffer, 0, current_read_len));
+                                    sb.Append(chars, 0, decoder.GetChars(buffer, 0, current_read_len, chars, 0));
                                 }
                                 download_length += current_read_len;
                                 if (null != OnDownloading)
@@ -746,11 +745,10 @@ namespace DataExtractor
                                 Uri uri_link = RegularLink(uri, htmlNode2.Attributes["src"].Value);
                                 if ((null != uri_link) && (uri_link.Host == uri.Host))
                                 {
-                                    // Unlike href links, Cancel is not checked here, so src links
-                                    // are queued whatever the handler sets.
+                                    QueueArgs qe = new QueueArgs(uri_link);
                                     if (null != OnEnQueue)
-                                        OnEnQueue(this, new QueueArgs(uri_link));
-                                    Exception ex = En(uri_link);
+                                        OnEnQueue(this, qe);
+                                    Exception ex = qe.Cancel ? null : En(uri_link);
                                     if (null != ex)
                                     {
                                         if (null != OnDownloadError)

@@ -112,6 +112,7 @@ namespace DataExtractor
         {
             uri_queue.Clear();
             uri_stack.Clear();
+            origin_uri_list.Clear();
         }
 
         /// <summary>

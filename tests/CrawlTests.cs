@@ -115,6 +115,9 @@ namespace DataExtractor.Tests
             Assert.Equal(new[] { b }, queue.OriginUriList);
             Assert.True(queue.En(a));
             Assert.Equal(new[] { b, a }, queue.ToArray());
+            queue.Clear();
+            Assert.Equal(0, queue.Count);
+            Assert.Empty(queue.OriginUriList);
         }
     }
 }
