@@ -28,7 +28,7 @@ namespace DataExtractor.Tests
                 site.Crawl(spider, 2);
 
                 string[] expected = { "/", "/a/b", "/a/page1.html", "/img/x.png", "/list?id=3" };
-                Assert.Equal(expected, TestSite.Paths(spider.ProcQueue));
+                Assert.Equal(expected, TestSite.Paths(spider.ProcQueue.ToArray()));
                 List<string> requests = site.Requests;
                 requests.Sort(StringComparer.Ordinal);
                 Assert.Equal(expected, requests);
@@ -56,7 +56,7 @@ namespace DataExtractor.Tests
 
                 site.Crawl(spider);
 
-                Assert.Equal(new[] { "/missing.html" }, TestSite.Paths(spider.ErrorQueue));
+                Assert.Equal(new[] { "/missing.html" }, TestSite.Paths(spider.ErrorQueue.ToArray()));
                 Assert.Equal(new[] { "/missing.html" }, enerror);
                 Assert.Single(errors);
                 Assert.NotNull(errors[0]);

@@ -64,7 +64,7 @@ namespace DataExtractor.Tests
 
                 site.Crawl(spider);
 
-                Assert.Equal(new[] { "/", "/y.html", "/y.png" }, TestSite.Paths(spider.ProcQueue));
+                Assert.Equal(new[] { "/", "/y.html", "/y.png" }, TestSite.Paths(spider.ProcQueue.ToArray()));
             }
         }
 

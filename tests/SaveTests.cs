@@ -8,13 +8,9 @@ namespace DataExtractor.Tests
 {
     public class SaveTests
     {
-        private static string[] QueueFile(string name)
+        private static List<string> QueueFile(string name)
         {
-            List<string> paths = new List<string>();
-            foreach (string line in File.ReadAllLines(Path.Combine("queue", name)))
-                paths.Add(new Uri(line).PathAndQuery);
-            paths.Sort(StringComparer.Ordinal);
-            return paths.ToArray();
+            return TestSite.Paths(Array.ConvertAll(File.ReadAllLines(Path.Combine("queue", name)), line => new Uri(line)));
         }
 
         [Fact]
@@ -62,7 +58,7 @@ namespace DataExtractor.Tests
                 site.Crawl(second);
 
                 Assert.Equal(new[] { "/" }, site.Requests.GetRange(before, site.Requests.Count - before));
-                Assert.Equal(new[] { "/missing.html" }, TestSite.Paths(second.ErrorQueue));
+                Assert.Equal(new[] { "/missing.html" }, TestSite.Paths(second.ErrorQueue.ToArray()));
             }
         }
 

@@ -82,10 +82,10 @@ namespace DataExtractor.Tests
             return spider;
         }
 
-        public static List<string> Paths(UrlQueue queue)
+        public static List<string> Paths(IEnumerable<Uri> uris)
         {
             List<string> paths = new List<string>();
-            foreach (Uri uri in queue.ToArray())
+            foreach (Uri uri in uris)
                 paths.Add(uri.PathAndQuery);
             paths.Sort(StringComparer.Ordinal);
             return paths;
