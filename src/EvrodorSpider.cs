@@ -794,7 +794,8 @@ namespace DataExtractor
                     // the empty catch, and the loop then sees quit.
                     try
                     {
-                        sleep_threads.Add(Thread.CurrentThread);
+                        lock (sleep_threads)
+                            sleep_threads.Add(Thread.CurrentThread);
                         Thread.Sleep(collect_interval);
                         RemoveSleepThread(current_thread_name);
                     }
@@ -815,7 +816,8 @@ namespace DataExtractor
 
                         try
                         {
-                            sleep_threads.Add(Thread.CurrentThread);
+                            lock (sleep_threads)
+                                sleep_threads.Add(Thread.CurrentThread);
                             Thread.Sleep(collect_interval * 3);
                             RemoveSleepThread(current_thread_name);
                         }
@@ -886,11 +888,14 @@ namespace DataExtractor
             // Threads finish their current download before seeing quit. Only threads asleep at
             // this moment are woken.
             quit = true;
-            foreach (Thread t in sleep_threads)
+            lock (sleep_threads)
             {
-                if (t.ThreadState == ThreadState.WaitSleepJoin)
+                foreach (Thread t in sleep_threads)
                 {
-                    t.Interrupt();
+                    if (t.ThreadState == ThreadState.WaitSleepJoin)
+                    {
+                        t.Interrupt();
+                    }
                 }
             }
         }

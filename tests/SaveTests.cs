@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -91,6 +92,32 @@ namespace DataExtractor.Tests
                 site.Crawl(next);
                 Assert.Contains("/1.html", site.Requests);
                 Assert.Contains("/2.html", site.Requests);
+            }
+            // Quit while many threads go to sleep and wake up.
+            for (int round = 0; round < 3; round++)
+            {
+                using (TestSite site = new TestSite())
+                {
+                    StringBuilder links = new StringBuilder();
+                    for (int i = 0; i < 500; i++)
+                    {
+                        links.Append("<a href=\"/" + i + ".html\">x</a>");
+                        site.Add("/" + i + ".html", "x");
+                    }
+                    site.Add("/", links.ToString());
+                    EvrodorSpider spider = site.NewSpider();
+                    spider.CollectInterval = 1;
+                    ManualResetEvent ended = new ManualResetEvent(false);
+                    spider.OnSpiderEnd += (sender, args) => ended.Set();
+                    spider.Start(site.Url("/"), 40);
+                    while (site.Requests.Count < 100 && !ended.WaitOne(10))
+                    {
+                    }
+
+                    spider.Quit();
+
+                    Assert.True(ended.WaitOne(30000));
+                }
             }
         }
     }
