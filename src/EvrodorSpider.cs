@@ -870,14 +870,19 @@ namespace DataExtractor
             }
             if (null != OnSpiderStart)
                 OnSpiderStart(this, new EventArgs());
-            for (int i = 0; i < thread_count; i++)
+            // The lock keeps a thread that ends early from leaving the list, or calling End,
+            // before every thread is in it.
+            lock (work_threads)
             {
-                Thread newThread = new Thread(new ThreadStart(ThreadFun));
-                // RemoveThread finds threads by name, so names must be unique; they run from "1"
-                // to thread_count.
-                newThread.Name = (1 + i).ToString();
-                work_threads.Add(newThread);
-                newThread.Start();
+                for (int i = 0; i < thread_count; i++)
+                {
+                    Thread newThread = new Thread(new ThreadStart(ThreadFun));
+                    // RemoveThread finds threads by name, so names must be unique; they run from
+                    // "1" to thread_count.
+                    newThread.Name = (1 + i).ToString();
+                    work_threads.Add(newThread);
+                    newThread.Start();
+                }
             }
         }
         /// <summary>

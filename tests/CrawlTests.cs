@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using Xunit;
 
 namespace DataExtractor.Tests
@@ -37,6 +38,25 @@ namespace DataExtractor.Tests
                 Assert.Equal(1, spider_starts);
                 Assert.Equal(2, thread_starts);
                 Assert.Equal(2, thread_ends);
+            }
+            // Threads that find nothing to do end while others are still being started.
+            for (int round = 0; round < 3; round++)
+            {
+                using (TestSite site = new TestSite())
+                {
+                    site.Add("/", "x");
+                    EvrodorSpider spider = site.NewSpider();
+                    spider.CollectInterval = 0;
+                    int spider_ends = 0;
+                    spider.OnSpiderEnd += (sender, args) => Interlocked.Increment(ref spider_ends);
+
+                    spider.Start(site.Url("/"), 100);
+
+                    for (int wait = 0; wait < 100 && 0 == spider_ends; wait++)
+                        Thread.Sleep(100);
+                    Thread.Sleep(300);
+                    Assert.Equal(1, spider_ends);
+                }
             }
         }
 
