@@ -644,6 +644,7 @@ namespace DataExtractor
                         webres = (HttpWebResponse)webreq.GetResponse();
                         e.ContentLength = webres.ContentLength;
                         e.ContentType = webres.ContentType;
+                        Encoding encoding = page_encoding;
                         if (auto_encoding)//如果允许自动设置编码
                         {
                             string tmp = e.ContentType.ToLower();
@@ -651,11 +652,12 @@ namespace DataExtractor
                             if (-1 != tmp.IndexOf("charset"))
                             {
                                 // Adding 8 skips "charset=", so "text/html; charset=gbk" gives
-                                // "gbk". page_encoding is a shared field, so the value then
-                                // applies to every thread's later pages. An unknown name makes
-                                // GetEncoding throw, which sends the URL to the error queue.
+                                // "gbk". The page is decoded with it, and it also becomes
+                                // PageEncoding for later pages that name no charset. An unknown
+                                // name makes GetEncoding throw, which sends the URL to the error
+                                // queue.
                                 charset = tmp.Substring(tmp.IndexOf("charset") + 8);
-                                page_encoding = Encoding.GetEncoding(charset);
+                                page_encoding = encoding = Encoding.GetEncoding(charset);
                             }
                         }
                         if (null != OnDownloadStart)
@@ -666,8 +668,8 @@ namespace DataExtractor
                         stream = webres.GetResponseStream();
                         long download_length = 0;
                         byte[] buffer = new byte[1024];
-                        char[] chars = new char[page_encoding.GetMaxCharCount(buffer.Length)];
-                        Decoder decoder = page_encoding.GetDecoder();
+                        char[] chars = new char[encoding.GetMaxCharCount(buffer.Length)];
+                        Decoder decoder = encoding.GetDecoder();
                         StringBuilder sb = new StringBuilder();
                         Stream write_stream = null;
                         // ResponseUri is used, so after a redirect the file is named after the

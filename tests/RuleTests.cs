@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace DataExtractor.Tests
@@ -84,6 +85,29 @@ namespace DataExtractor.Tests
 
                 Assert.Contains("中文网页", html["/"]);
                 Assert.Equal(chinese, html["/u.html"]);
+            }
+            using (TestSite site = new TestSite())
+            {
+                site.Add("/", "<a href=\"/g.html\">g</a><a href=\"/u.html\">u</a>");
+                site.Add("/g.html", Encoding.GetEncoding("gbk").GetBytes("中文"), "text/html; charset=gbk");
+                site.Add("/u.html", "中文");
+                EvrodorSpider spider = site.NewSpider(true);
+                ManualResetEvent gbk_started = new ManualResetEvent(false);
+                Dictionary<string, string> html = new Dictionary<string, string>();
+                // The utf-8 page waits until the other thread has taken gbk for its page.
+                spider.OnDownloadStart += (sender, args) =>
+                {
+                    if (args.Uri.AbsolutePath == "/g.html")
+                        gbk_started.Set();
+                    else if (args.Uri.AbsolutePath == "/u.html")
+                        gbk_started.WaitOne(5000);
+                };
+                spider.OnDownloadEnd += (sender, args) => { lock (html) html[args.Uri.AbsolutePath] = args.Html; };
+
+                site.Crawl(spider, 2);
+
+                Assert.Equal("中文", html["/g.html"]);
+                Assert.Equal("中文", html["/u.html"]);
             }
         }
 
