@@ -620,6 +620,7 @@ namespace DataExtractor
                 {
                     HttpWebResponse webres = null;
                     Stream stream = null;
+                    Stream write_stream = null;
                     DownloadArgs e = new DownloadArgs();
                     e.ThreadName = current_thread_name;
                     e.Uri = uri;
@@ -671,7 +672,6 @@ namespace DataExtractor
                         char[] chars = new char[encoding.GetMaxCharCount(buffer.Length)];
                         Decoder decoder = encoding.GetDecoder();
                         StringBuilder sb = new StringBuilder();
-                        Stream write_stream = null;
                         // ResponseUri is used, so after a redirect the file is named after the
                         // final address.
                         string filename = ConvertFilename(webres.ResponseUri);
@@ -783,6 +783,8 @@ namespace DataExtractor
                     }
                     finally
                     {
+                        if (null != write_stream)
+                            write_stream.Close();
                         if (null != stream)
                             stream.Close();
                         if (null != webres)
