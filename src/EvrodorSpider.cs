@@ -328,39 +328,39 @@ namespace DataExtractor
                 // Filter rule: with no include rules every URL passes them; once any include rule
                 // exists, a URL must match one. An exclude match then rejects it either way.
                 if (0 != include_regex.Count) flag = false;
-                foreach (string item1 in include_regex)
+                foreach (string pattern in include_regex)
                 {
                     try
                     {
-                        if (new Regex(item1).IsMatch(item.ToString()))
+                        if (new Regex(pattern).IsMatch(item.ToString()))
                         {
                             flag = true;
                             break;
                         }
                     }
-                    catch (Exception exs)
+                    catch (Exception ex)
                     {
 
                         // A pattern that fails to compile is skipped. Only the last such exception
                         // is returned, and the caller reports it through OnDownloadError.
-                        reException = exs;
+                        reException = ex;
                     }
                 }
-                foreach (string item2 in exlude_regex)
+                foreach (string pattern in exlude_regex)
                 {
                     try
                     {
-                        if (new Regex(item2).IsMatch(item.ToString()))
+                        if (new Regex(pattern).IsMatch(item.ToString()))
                         {
                             flag = false;
 
                             break;
                         }
                     }
-                    catch (Exception exs2)
+                    catch (Exception ex)
                     {
 
-                        reException = exs2;
+                        reException = ex;
                     }
                 }
                 if (flag)
@@ -715,9 +715,9 @@ namespace DataExtractor
                         htmlNodeCollection = htmlDoc.DocumentNode.SelectNodes("//a[@href]");
                         if (null != htmlNodeCollection)
                         {
-                            foreach (HtmlNode htmlNode1 in htmlNodeCollection)
+                            foreach (HtmlNode htmlNode in htmlNodeCollection)
                             {
-                                Uri uri_link = RegularLink(uri, htmlNode1.Attributes["href"].Value);
+                                Uri uri_link = RegularLink(uri, htmlNode.Attributes["href"].Value);
                                 // Only links on the same host as the requested URI are queued.
                                 if ((null != uri_link) && (uri_link.Host == uri.Host))
                                 {
@@ -742,9 +742,9 @@ namespace DataExtractor
                         htmlNodeCollection = htmlDoc.DocumentNode.SelectNodes("//@src");
                         if (null != htmlNodeCollection)
                         {
-                            foreach (HtmlNode htmlNode2 in htmlNodeCollection)
+                            foreach (HtmlNode htmlNode in htmlNodeCollection)
                             {
-                                Uri uri_link = RegularLink(uri, htmlNode2.Attributes["src"].Value);
+                                Uri uri_link = RegularLink(uri, htmlNode.Attributes["src"].Value);
                                 if ((null != uri_link) && (uri_link.Host == uri.Host))
                                 {
                                     QueueArgs qe = new QueueArgs(uri_link);
