@@ -562,12 +562,12 @@ namespace DataExtractor
 
         public string GetDomain(string url)
         {
-            string str1;//原始字符串
+            string domain;//原始字符串
             Uri item;
             try
             {
                 item = new Uri(url);
-                str1 = item.Host + " ";
+                domain = item.Host + " ";
             }
             catch
             {
@@ -576,7 +576,7 @@ namespace DataExtractor
             }
             // Longer suffixes such as ".com.cn" come before ".cn", so the first match strips the
             // whole suffix.
-            string[] arrStr = {
+            string[] suffixes = {
     ".com.cn",".edu.cn",".net.cn",".org.cn",".co.jp",".gov.cn",".co.uk",".ac.cn",
     ".edu",".tv",".info",".com",".ac",".ag",".am",".at",".be",".biz",".bz",".cc",
     ".cn",".com",
@@ -586,20 +586,20 @@ namespace DataExtractor
     ".il",".li",".nz"
 
   };//定义所有顶级域名
-            foreach (string str in arrStr)
+            foreach (string suffix in suffixes)
             {
-                string str2 = str + " ";//后面要加一空格，只匹配位于主机名末尾的顶级域名
-                if (str1.IndexOf(str2) != -1) //当检查到一级域名时，将原字符串所有含有一级域名的替换为空。
+                string suffix_at_end = suffix + " ";//后面要加一空格，只匹配位于主机名末尾的顶级域名
+                if (domain.IndexOf(suffix_at_end) != -1) //当检查到一级域名时，将原字符串所有含有一级域名的替换为空。
                 {
-                    str1 = str1.Replace(str2, string.Empty); //此时原始字符变为www.dns.microsoft.
+                    domain = domain.Replace(suffix_at_end, string.Empty); //此时原始字符变为www.dns.microsoft.
                     break;
                 }
             }
 
-            int position = str1.LastIndexOf(".");
-            str1 = item.Host.Substring(position + 1);
+            int position = domain.LastIndexOf(".");
+            domain = item.Host.Substring(position + 1);
 
-            return str1; //最后剩下的应该是主域名了
+            return domain; //最后剩下的应该是主域名了
         }
 
         private void ThreadFun()
