@@ -612,7 +612,7 @@ namespace DataExtractor
             if (null != this.OnThreadStart)
                 OnThreadStart(this, new ThreadArgs(current_thread_name));
 
-            int flag = 0;
+            int empty_polls = 0;
             while (!quit)
             {
                 Uri uri = De();
@@ -809,11 +809,11 @@ namespace DataExtractor
                 }
                 else
                 {
-                    // flag counts every empty poll over the thread's life and is never reset, so
-                    // the fourth empty poll ends the thread. With the default 3000 ms interval
-                    // that is at most 27 s of idle waiting.
-                    flag += 1;
-                    if (flag <= 3)
+                    // empty_polls counts every empty poll over the thread's life and is never
+                    // reset, so the fourth empty poll ends the thread. With the default 3000 ms
+                    // interval that is at most 27 s of idle waiting.
+                    empty_polls += 1;
+                    if (empty_polls <= 3)
                     {
                         if (null != OnThreadSleep)
                             OnThreadSleep(this, new ThreadArgs(current_thread_name));
