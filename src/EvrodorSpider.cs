@@ -648,16 +648,15 @@ namespace DataExtractor
                         Encoding encoding = page_encoding;
                         if (auto_encoding)//如果允许自动设置编码
                         {
-                            string tmp = e.ContentType.ToLower();
-                            string charset = string.Empty;
-                            if (-1 != tmp.IndexOf("charset"))
+                            string content_type = e.ContentType.ToLower();
+                            if (-1 != content_type.IndexOf("charset"))
                             {
                                 // Adding 8 skips "charset=", so "text/html; charset=gbk" gives
                                 // "gbk". The page is decoded with it, and it also becomes
                                 // PageEncoding for later pages that name no charset. An unknown
                                 // name makes GetEncoding throw, which sends the URL to the error
                                 // queue.
-                                charset = tmp.Substring(tmp.IndexOf("charset") + 8);
+                                string charset = content_type.Substring(content_type.IndexOf("charset") + 8);
                                 page_encoding = encoding = Encoding.GetEncoding(charset);
                             }
                         }
