@@ -488,7 +488,7 @@ namespace DataExtractor
                 // A last segment without a dot is treated as a folder, so "/a/b" becomes
                 // "/a/b/index.html".
                 if (last_slash > last_dot)
-                    file_name += "/index.html";
+                    file_name += "/" + INDEX_FILE;
             }
             last_slash = file_name.LastIndexOf('/');
             string path_file = "";
