@@ -252,8 +252,7 @@ namespace DataExtractor
             Directory.CreateDirectory("queue");
             using (StreamWriter sw = new StreamWriter(Path.Combine("queue", filename)))
             {
-                List<Uri> uriList = queue.OriginUriList;
-                foreach (Uri uri in uriList)
+                foreach (Uri uri in queue.OriginUriList)
                 {
                     sw.WriteLine(uri.ToString());
                 }
@@ -555,8 +554,7 @@ namespace DataExtractor
         {
             // Split keeps the leading empty piece: "/a/b/c.html" gives 4 pieces, so depth 3; "/"
             // gives 2 pieces, so depth 1.
-            string[] arr = uri.AbsolutePath.Split("/".ToCharArray());
-            return arr.Length - 1;
+            return uri.AbsolutePath.Split('/').Length - 1;
 
         }
 
@@ -710,8 +708,7 @@ namespace DataExtractor
                             OnDownloadEnd(this, e);
                         HtmlDocument htmlDoc = new HtmlDocument();
                         htmlDoc.LoadHtml(sb.ToString());
-                        HtmlNodeCollection htmlNodeCollection = null;
-                        htmlNodeCollection = htmlDoc.DocumentNode.SelectNodes("//a[@href]");
+                        HtmlNodeCollection htmlNodeCollection = htmlDoc.DocumentNode.SelectNodes("//a[@href]");
                         if (null != htmlNodeCollection)
                         {
                             foreach (HtmlNode htmlNode in htmlNodeCollection)

@@ -158,9 +158,7 @@ namespace DataExtractor
         /// </summary>
         public bool En(Uri item)
         {
-            bool contains = Contains(item);
-
-            if (!contains)
+            if (!Contains(item))
             {
                 // Added before the push or enqueue, keeping this list in step with the container
                 // for De to remove from.
