@@ -259,16 +259,17 @@ namespace DataExtractor
             }
         }
         //恢复队列
-        private void RestoreQueue(string filename, int i)
+        private void RestoreQueue(string filename, int target_queue)
         {
             string[] lines = System.IO.File.ReadAllLines(Path.Combine("queue", filename));
             foreach (string url in lines)
             {
-                switch (i)
+                switch (target_queue)
                 {
-                    // Code 1 goes through En, so restored URLs are filtered again by the current
-                    // rules and depth. Codes 2 and 3 are added as they are. A line that is not an
-                    // absolute URI makes new Uri throw out of Start before any thread begins.
+                    // 1 (queue) goes through En, so restored URLs are filtered again by the current
+                    // rules and depth. 2 (error_queue) and 3 (proc_queue) are added as they are. A
+                    // line that is not an absolute URI makes new Uri throw out of Start before any
+                    // thread begins.
                     case 1: En(new Uri(url));
                         break;
                     case 2: EnError(new Uri(url));
